@@ -9,8 +9,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using System.Diagnostics;
-using IWshRuntimeLibrary;
 using System.ServiceModel.Channels;
+using a;
 
 namespace Licensing
 {
@@ -32,7 +32,7 @@ namespace Licensing
                 {
                     Monitor.Enter(obj = EncryptedLicenseProvider.SyncRoot, ref flag);
                     Usage.LicenseLevel++;
-                    RuntimeServices.Host.Current().SetUsageCount(Usage.LicenseLevel);
+                    RuntimeServices.Host.GetCurrent().UpdateUsageCount(Usage.LicenseLevel);
                     EncryptedLicenseProvider.StoreLicense(ref Usage, checkedType, true, null);
                     if (Usage.LicenseLevel >= Options.ReleaseNumber)
                     {
@@ -44,13 +44,13 @@ namespace Licensing
                         if ((Options.IsTeamLicense && State.IntervalSeconds <= State.TimeoutSeconds) || (!Options.IsTeamLicense && State.TimeoutSeconds > 0))
                         {
                             if (Options != null && Options.IsSupportIncluded)
-                                RuntimeServices.Host.Current().SetLicenseState(RuntimeServices.LicenseState.SupportExpired);
+                                RuntimeServices.Host.GetCurrent().RaiseEvent(RuntimeServices.RuntimeEvent.SupportLicenseExpired);
                             else
-                                RuntimeServices.Host.Current().SetLicenseState(RuntimeServices.LicenseState.Expired);
-                            if (RuntimeServices.Host.Current().GetHostKind() == RuntimeServices.HostKind.HDD)
-                                RuntimeServices.Host.Current().ReleaseHddModule(RuntimeServices.Host.Current().GetModulePath());
-                            if (RuntimeServices.Host.Current().GetHostKind() == RuntimeServices.HostKind.ExternalAssembly)
-                                RuntimeServices.Host.Current().ReleaseExternalAssembly(RuntimeServices.Host.Current().GetModulePath());
+                                RuntimeServices.Host.GetCurrent().RaiseEvent(RuntimeServices.RuntimeEvent.LicenseExpired);
+                            if (RuntimeServices.Host.GetCurrent().GetLockType() == RuntimeServices.LockType.HDD)
+                                RuntimeServices.Host.GetCurrent().RemoveInstalledFiles(RuntimeServices.Host.GetCurrent().GetInstallPath());
+                            if (RuntimeServices.Host.GetCurrent().GetLockType() == RuntimeServices.LockType.ExternalAssembly)
+                                RuntimeServices.Host.GetCurrent().RemoveExternalAssembly(RuntimeServices.Host.GetCurrent().GetInstallPath());
                             ExpiryTimer.Dispose();
                             if (Options.IsGovernment)
                             {
@@ -174,35 +174,35 @@ namespace Licensing
                         else
                         {
                             string elementName = xmlTextReader.Name;
-                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.GetString(5644), ref Modulus))
+                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.bmr(5644), ref Modulus))
                             {
                                 continue;
                             }
-                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.GetString(5648), ref PublicExponent))
+                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.bmr(5648), ref PublicExponent))
                             {
                                 continue;
                             }
-                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.GetString(2332), ref PrimeP))
+                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.bmr(2332), ref PrimeP))
                             {
                                 continue;
                             }
-                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.GetString(2128), ref PrimeQ))
+                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.bmr(2128), ref PrimeQ))
                             {
                                 continue;
                             }
-                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.GetString(5652), ref ExponentP))
+                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.bmr(5652), ref ExponentP))
                             {
                                 continue;
                             }
-                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.GetString(5656), ref ExponentQ))
+                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.bmr(5656), ref ExponentQ))
                             {
                                 continue;
                             }
-                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.GetString(5660), ref InverseQ))
+                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.bmr(5660), ref InverseQ))
                             {
                                 continue;
                             }
-                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.GetString(1968), ref PrivateExponent))
+                            if (ReadXmlBigInteger(xmlTextReader, elementName, AppHelper.bmr(1968), ref PrivateExponent))
                             {
                                 continue;
                             }
@@ -248,16 +248,16 @@ namespace Licensing
             {
                 if (data.Length != KeyBytes)
                 {
-                    throw new ArgumentException(AppHelper.GetString(5664));
+                    throw new ArgumentException(AppHelper.bmr(5664));
                 }
                 if (ReferenceEquals(Modulus, null))
                 {
-                    throw new ArgumentException(AppHelper.GetString(5668));
+                    throw new ArgumentException(AppHelper.bmr(5668));
                 }
                 RsaKeyComponent value = new RsaKeyComponent(data);
                 if (value >= Modulus)
                 {
-                    throw new ArgumentException(AppHelper.GetString(5672));
+                    throw new ArgumentException(AppHelper.bmr(5672));
                 }
                 value = value.ModPow(PublicExponent, Modulus);
                 byte[] array = value.GetBytes();
@@ -268,16 +268,16 @@ namespace Licensing
             {
                 if (data.Length != KeyBytes)
                 {
-                    throw new ArgumentException(AppHelper.GetString(5664));
+                    throw new ArgumentException(AppHelper.bmr(5664));
                 }
                 if (ReferenceEquals(PrivateExponent, null))
                 {
-                    throw new ArgumentException(AppHelper.GetString(5676));
+                    throw new ArgumentException(AppHelper.bmr(5676));
                 }
                 RsaKeyComponent value = new RsaKeyComponent(data);
                 if (value >= Modulus)
                 {
-                    throw new ArgumentException(AppHelper.GetString(5672));
+                    throw new ArgumentException(AppHelper.bmr(5672));
                 }
                 value = value.ModPow(PrivateExponent, Modulus);
                 byte[] array = value.GetBytes();
@@ -328,7 +328,7 @@ namespace Licensing
 
             public bool VerifyHash(byte[] data, byte[] signature)
             {
-                return VerifyPkcs1Signature(AppHelper.ComputeMd5(data), signature);
+                return VerifyPkcs1Signature(AppHelper.bmo(data), signature);
             }
 
             public override byte[] EncryptValue(byte[] rgb)
@@ -345,7 +345,7 @@ namespace Licensing
             {
                 get
                 {
-                    return AppHelper.GetString(5680);
+                    return AppHelper.bmr(5680);
                 }
             }
 
@@ -353,7 +353,7 @@ namespace Licensing
             {
                 get
                 {
-                    return AppHelper.GetString(5684);
+                    return AppHelper.bmr(5684);
                 }
             }
 

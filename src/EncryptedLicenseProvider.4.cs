@@ -8,6 +8,7 @@ namespace Licensing {
 	using System.Text;
 	using System.Collections.Generic;
 	using System.Management;
+	using a;
 
 	internal partial class EncryptedLicenseProvider : LicenseProvider {
 		private static readonly byte[] EncryptionKey = new byte[32];
@@ -61,7 +62,7 @@ namespace Licensing {
 					ComputedKey = GetBiosInfo();
 				} catch {
 					try {
-						ComputedKey = btr();
+						ComputedKey = GetMacAddressString();
 					} catch {
 						try {
 							ComputedKey = GetProcessorId();
@@ -110,7 +111,7 @@ namespace Licensing {
 			return publicKey;
 		}
 		internal static bool VerifySignature(EncryptedLicenseProvider.RsaPublicKey publicKey, byte[] data, byte[] signature) {
-			bool result = publicKey.CCDJBDCONJNPDBLHLJEDMOHBAIOBEBNONNCN(data, signature);
+			bool result = publicKey.VerifyHash(data, signature);
 			return result;
 		}
 		internal static byte[] ReadFileBytes(string path) {
@@ -209,7 +210,7 @@ namespace Licensing {
 		private static string GetDiskSerial() {
 			if (!DiskSerialLoaded) {
 				try {
-					string text = btw();
+					string text = GetPrimaryAdapterId();
 					bool flag = text.Length == 0;
 					if (flag) {
 						text = string.Empty;

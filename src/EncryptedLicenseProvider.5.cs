@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
+using a;
 using String = System.String;
 using Path = System.IO.Path;
 using calenWidth = System.Int32;
@@ -349,6 +350,8 @@ namespace Licensing
             internal static string CustomerNoteKey = AppHelper.bmr(36);
             internal static string ChecksumKey = AppHelper.bmr(5280);
             internal static string SignatureKey = AppHelper.bmr(1780);
+            internal static string NowKey = AppHelper.bmr(5688);
+            internal static string MaximumKey = AppHelper.bmr(5692);
         }
         internal class LicenseData
         {

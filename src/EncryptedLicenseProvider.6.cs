@@ -10,7 +10,7 @@ internal partial class LicenseKeyLoader {
 try {
 try {
 if (RsaKey == null) {
-BinaryReader x = new BinaryReader(Type.GetTypeFromHandle(d.EntityTypeHandles.e53w34m968awCm9P85taUZe(33554542)).Assembly.GetManifestResourceStream(a.AppHelper.bmr(5344)));
+BinaryReader x = new BinaryReader(Type.GetTypeFromHandle(Licensing.EntityTypeHandles.e53w34m968awCm9P85taUZe(33554542)).Assembly.GetManifestResourceStream(a.AppHelper.bmr(5344)));
 x.BaseStream.Position = 0L;
 byte[] y = x.ReadBytes((Int32)x.BaseStream.Length);
 // Key and IV placeholders: supply the real values at build time.
@@ -29,15 +29,15 @@ var on = @in.ToArray();
 x.Close();
 RsaKey = new RsaPublicKey(1024);
 var @or = 0;
-RsaKey.KOEIJIBABDJJLLBNJBCDEMLFOMNGBJDFMAMC = new RsaKeyComponent(bzg(ref @or, on));
-RsaKey.HGIALNIAEOHIFAHHMDNOJPOFJEPFNKNEIEGO = new RsaKeyComponent(bzg(ref @or, on));
+RsaKey.Modulus = new RsaKeyComponent(ReadChunk(ref @or, on));
+RsaKey.PublicExponent = new RsaKeyComponent(ReadChunk(ref @or, on));
 if (@or < on.Length - 1) {
-RsaKey.AANGLIAFKJDPMHPFACCOPKKGKKKNCPIDNKBH = new RsaKeyComponent(bzg(ref @or, on));
-RsaKey.AKGFEJDJDLFNMLCIGHCEHPLAJLOAOEAAPHHP = new RsaKeyComponent(bzg(ref @or, on));
-RsaKey.DCCCAPKNOEGMHJKKENGPHAJDBOGJNIGDBGHO = new RsaKeyComponent(bzg(ref @or, on));
-RsaKey.FNAKIAFBBJEIDCMHJFKFGOOCJLAPBJNIGKKA = new RsaKeyComponent(bzg(ref @or, on));
-RsaKey.CFGMFAFHALFOGOLGBNKIJAADNHMDLNFOJKMJ = new RsaKeyComponent(bzg(ref @or, on));
-RsaKey.GKMNIOHIKHNIDNFMMAFDIMNGDMDOENPGJMEE = new RsaKeyComponent(bzg(ref @or, on));
+RsaKey.PrimeP = new RsaKeyComponent(ReadChunk(ref @or, on));
+RsaKey.PrimeQ = new RsaKeyComponent(ReadChunk(ref @or, on));
+RsaKey.ExponentP = new RsaKeyComponent(ReadChunk(ref @or, on));
+RsaKey.ExponentQ = new RsaKeyComponent(ReadChunk(ref @or, on));
+RsaKey.InverseQ = new RsaKeyComponent(ReadChunk(ref @or, on));
+RsaKey.PrivateExponent = new RsaKeyComponent(ReadChunk(ref @or, on));
 }
 }
 } catch {
@@ -48,7 +48,7 @@ var @and = new BinaryReader(@add);
 @add.Position = 0L;
 byte[] cap = @and.ReadBytes(@and.ReadInt32()), caq = @and.ReadBytes((int)(@add.Length - 4L - cap.Length));
 @and.Close();
-if (VerifySignature(RsaKey, caq, cap)) return true;
+if (EncryptedLicenseProvider.VerifySignature(RsaKey, caq, cap)) return true;
 return false;
 } catch {
 return false;

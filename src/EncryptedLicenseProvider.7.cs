@@ -400,7 +400,7 @@ namespace Licensing {
             static object syncLock = new object();
             internal static void OnTimerTick(object state) {
                 bool lockTaken = false; object lockObject = null;
-                try { Monitor.Enter(lockObject = syncLock, ref lockTaken); if (!initialized && IsValidated) { initialized = true; brp(true); StopTimer(); } }
+                try { Monitor.Enter(lockObject = syncLock, ref lockTaken); if (!initialized && IsValidated) { initialized = true; BuildLicenseCode(true); StopTimer(); } }
                 finally { if (lockTaken) Monitor.Exit(lockObject); }
             }
             public static void StopTimer() { if (ValidationTimer != null) ValidationTimer.Dispose(); ValidationTimer = null; }

@@ -60,7 +60,7 @@ namespace Licensing
                     {
                         byte[] decrypted = new byte[0];
 
-                        System.Security.Cryptography.SymmetricAlgorithm cipher = a.AppHelper.CreateCipher();
+                        System.Security.Cryptography.SymmetricAlgorithm cipher = a.AppHelper.bmn();
                         cipher.Mode = System.Security.Cryptography.CipherMode.CBC;
 
                         System.Security.Cryptography.ICryptoTransform decryptor = cipher.CreateDecryptor(KeyMaterial, KeyBuffer);

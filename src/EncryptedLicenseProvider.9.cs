@@ -37,19 +37,19 @@ namespace Licensing
                     {
                         if (context != null &&
                         context.IsSupportIncluded)
-                            RuntimeServices.Loader.GetInstance().RaiseEvent(RuntimeServices.RuntimeEvent.SupportLicenseExpired);
+                            RuntimeServices.Host.GetCurrent().RaiseEvent(RuntimeServices.RuntimeEvent.SupportLicenseExpired);
                         else
-                            RuntimeServices.Loader.GetInstance().RaiseEvent(RuntimeServices.RuntimeEvent.LicenseExpired);
+                            RuntimeServices.Host.GetCurrent().RaiseEvent(RuntimeServices.RuntimeEvent.LicenseExpired);
 
                         // Only one of the two removals runs, matching the current deployment mode.
                         // Both use the install path.
-                        if (RuntimeServices.Loader.GetInstance().GetDeploymentMode() ==
-                            RuntimeServices.DeploymentMode.HDD)
-                            RuntimeServices.Loader.GetInstance().RemoveInstalledFiles(RuntimeServices.Loader.GetInstance().GetInstallPath());
+                        if (RuntimeServices.Host.GetCurrent().GetLockType() ==
+                            RuntimeServices.LockType.HDD)
+                            RuntimeServices.Host.GetCurrent().RemoveInstalledFiles(RuntimeServices.Host.GetCurrent().GetInstallPath());
 
-                        if (RuntimeServices.Loader.GetInstance().GetDeploymentMode() ==
-                            RuntimeServices.DeploymentMode.ExternalAssembly)
-                            RuntimeServices.Loader.GetInstance().RemoveExternalAssembly(RuntimeServices.Loader.GetInstance().GetInstallPath());
+                        if (RuntimeServices.Host.GetCurrent().GetLockType() ==
+                            RuntimeServices.LockType.ExternalAssembly)
+                            RuntimeServices.Host.GetCurrent().RemoveExternalAssembly(RuntimeServices.Host.GetCurrent().GetInstallPath());
 
 
                         // Hardware-bound licenses show ContactPhone as the message text.
@@ -179,17 +179,17 @@ namespace Licensing
                             {
                                 if (license != null &&
                                 license.IsSupportIncluded)
-                                    RuntimeServices.Loader.GetInstance().RaiseEvent(RuntimeServices.RuntimeEvent.SupportLicenseExpired);
+                                    RuntimeServices.Host.GetCurrent().RaiseEvent(RuntimeServices.RuntimeEvent.SupportLicenseExpired);
                                 else
-                                    RuntimeServices.Loader.GetInstance().RaiseEvent(RuntimeServices.RuntimeEvent.LicenseExpired);
+                                    RuntimeServices.Host.GetCurrent().RaiseEvent(RuntimeServices.RuntimeEvent.LicenseExpired);
 
-                                if (RuntimeServices.Loader.GetInstance().GetDeploymentMode() ==
-                                    RuntimeServices.DeploymentMode.HDD)
-                                    RuntimeServices.Loader.GetInstance().RemoveInstalledFiles(RuntimeServices.Loader.GetInstance().GetInstallPath());
+                                if (RuntimeServices.Host.GetCurrent().GetLockType() ==
+                                    RuntimeServices.LockType.HDD)
+                                    RuntimeServices.Host.GetCurrent().RemoveInstalledFiles(RuntimeServices.Host.GetCurrent().GetInstallPath());
 
-                                if (RuntimeServices.Loader.GetInstance().GetDeploymentMode() ==
-                                    RuntimeServices.DeploymentMode.ExternalAssembly)
-                                    RuntimeServices.Loader.GetInstance().RemoveExternalAssembly(RuntimeServices.Loader.GetInstance().GetInstallPath());
+                                if (RuntimeServices.Host.GetCurrent().GetLockType() ==
+                                    RuntimeServices.LockType.ExternalAssembly)
+                                    RuntimeServices.Host.GetCurrent().RemoveExternalAssembly(RuntimeServices.Host.GetCurrent().GetInstallPath());
 
                                 // The timer is disposed before the message is shown so the
                                 // callback does not repeat meanwhile. The timer field must be
@@ -302,7 +302,7 @@ namespace Licensing
                         data.ExpiryDate = now;
 
                         // The new count is reported before the license is stored.
-                        RuntimeServices.Loader.GetInstance().UpdateUsageCount(
+                        RuntimeServices.Host.GetCurrent().UpdateUsageCount(
                             data.Version);
 
                         EncryptedLicenseProvider.StoreLicense(
@@ -324,17 +324,17 @@ namespace Licensing
                             {
                                 if (license != null &&
                                 license.IsSupportIncluded)
-                                    RuntimeServices.Loader.GetInstance().RaiseEvent(RuntimeServices.RuntimeEvent.SupportLicenseExpired);
+                                    RuntimeServices.Host.GetCurrent().RaiseEvent(RuntimeServices.RuntimeEvent.SupportLicenseExpired);
                                 else
-                                    RuntimeServices.Loader.GetInstance().RaiseEvent(RuntimeServices.RuntimeEvent.LicenseExpired);
+                                    RuntimeServices.Host.GetCurrent().RaiseEvent(RuntimeServices.RuntimeEvent.LicenseExpired);
 
-                                if (RuntimeServices.Loader.GetInstance().GetDeploymentMode() ==
-                                    RuntimeServices.DeploymentMode.HDD)
-                                    RuntimeServices.Loader.GetInstance().RemoveInstalledFiles(RuntimeServices.Loader.GetInstance().GetInstallPath());
+                                if (RuntimeServices.Host.GetCurrent().GetLockType() ==
+                                    RuntimeServices.LockType.HDD)
+                                    RuntimeServices.Host.GetCurrent().RemoveInstalledFiles(RuntimeServices.Host.GetCurrent().GetInstallPath());
 
-                                if (RuntimeServices.Loader.GetInstance().GetDeploymentMode() ==
-                                    RuntimeServices.DeploymentMode.ExternalAssembly)
-                                    RuntimeServices.Loader.GetInstance().RemoveExternalAssembly(RuntimeServices.Loader.GetInstance().GetInstallPath());
+                                if (RuntimeServices.Host.GetCurrent().GetLockType() ==
+                                    RuntimeServices.LockType.ExternalAssembly)
+                                    RuntimeServices.Host.GetCurrent().RemoveExternalAssembly(RuntimeServices.Host.GetCurrent().GetInstallPath());
 
                                 timer.Dispose();
 

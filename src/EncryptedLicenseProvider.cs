@@ -6,6 +6,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using a;
 #pragma warning disable 0114
 
 namespace Licensing
@@ -317,7 +318,7 @@ namespace Licensing
             // This is a re-entrancy guard. A nested request made while a check is under way gets a
             // placeholder licence instead of starting a second check.
             if (IsInitializing)
-                return new DMNFBJIMDBNAKKJIEPOMOIFMLLKNLJOGMLOP(this, "");
+                return new ProviderLicense(this, "");
 
             IsInitializing = true;
             bool runInBackground = true;
@@ -340,7 +341,7 @@ namespace Licensing
                     worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(OnLicenseWorkCompleted);
                     worker.RunWorkerAsync(new object[] { context, type, instance, allowExceptions });
 
-                    return new DMNFBJIMDBNAKKJIEPOMOIFMLLKNLJOGMLOP(this, "");
+                    return new ProviderLicense(this, "");
                 }
             }
 

@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Colors;
 using a;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;

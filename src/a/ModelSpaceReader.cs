@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace a
+{
+    internal static class ModelSpaceReader
+    {
+        /// <summary>
+        /// The model-space entities of type T, opened through the caller's top transaction.
+        /// </summary>
+        internal static List<T> bck<T>(Database db, OpenMode mode, bool openErased) where T : Entity
+        {
+            Transaction tr = db.TransactionManager.TopTransaction;
+            BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead, openErased);
+            BlockTableRecord modelSpace = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead, openErased);
+            List<T> list = new List<T>();
+            foreach (ObjectId id in modelSpace)
+            {
+                T item = tr.GetObject(id, mode, openErased) as T;
+                if (item != null)
+                    list.Add(item);
+            }
+            return list;
+        }
+
+        internal static List<Entity> bck(Database db, OpenMode mode, bool openErased)
+        {
+            return bck<Entity>(db, mode, openErased);
+        }
+    }
+}
