@@ -347,10 +347,18 @@ namespace Licensing
 
             // This is the synchronous path. IsInitializing is cleared only after the check
             // returns, so nested calls made during it get the placeholder.
-            License license = bsa(context, type, instance, allowExceptions, false, false, false, "", "", null
-                , false, false, false);
-
-            IsInitializing = false;
+            License license;
+            try
+            {
+                license = bsa(context, type, instance, allowExceptions, false, false, false, "", "", null
+                    , false, false, false);
+            }
+            finally
+            {
+                // A refusal thrown as LicenseException must clear the guard too, or every later
+                // request would get the placeholder licence without a check.
+                IsInitializing = false;
+            }
             IDMKKFPHFONMHEOCJDHOGNANOCPBEACCHLBG.HAPAPLKAPEEILJGABKDPGBKDBFCMKLKMPIBB.JFAHGDCLLGJFEOLLOCBBPHMLNNOBAEOBIGHA();
             return license;
         }
