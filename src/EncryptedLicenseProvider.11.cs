@@ -34,17 +34,18 @@ namespace Licensing
                 return null;
             }
 
+            bool first = CurrentLicense == null;
             CurrentLicense = loader;
             IsLicensed = true;
             IsValidated = true;
             Status = 0;
             ErrorInfo.ep = 0;
-            StartChecks(loader, type, code);
+            if (first) StartChecks(loader, type, code);
             return new ProviderLicense(this, code);
         }
 
         /// <summary>
-        /// Starts what a valid licence runs beside the program: the timer that refreshes the
+        /// Starts, once per process, what a valid licence runs beside the program: the timer that refreshes the
         /// machine code, each enforcement task the options enable (all counting into one
         /// LicenseSettings, whose IntervalSeconds is the number of tasks, the threshold of a team
         /// licence), and the online activation and floating-licence renewal checks.
@@ -96,9 +97,8 @@ namespace Licensing
             }
             if (loader.EnableNetworkCheck)
             {
-                NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
-                ChannelFactory<ILicenseService> factory = new ChannelFactory<ILicenseService>(binding, new EndpointAddress(loader.DownloadUrl));
-                ChannelRegistry registry = new ChannelRegistry(usage.Serial, payload, Guid.NewGuid(), intervalSeconds, code, loader.RetryDelay, loader, null, factory) { TcpBinding = binding, EndpointUrl = loader.DownloadUrl };
+                // No factory yet: the first request builds it from TcpBinding and EndpointUrl.
+                ChannelRegistry registry = new ChannelRegistry(usage.Serial, payload, Guid.NewGuid(), intervalSeconds, code, loader.RetryDelay, loader, null, null) { TcpBinding = new NetTcpBinding(SecurityMode.None), EndpointUrl = loader.DownloadUrl };
                 ChannelRegistry.Register(registry.InstanceId, registry);
                 registry.RenewalTimer = new Timer(registry.SendRequest, null, 1000, loader.RetryDelay * minute);
             }
