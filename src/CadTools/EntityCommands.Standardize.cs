@@ -1,4 +1,4 @@
-using Autodesk.AutoCAD.ApplicationServices;
+using System;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using a;
@@ -8,24 +8,15 @@ namespace CadTools
 {
     public static partial class EntityCommands
     {
-        // The standardising steps of EIBZHH, each over the whole of model space.
+        // The standardising steps of EIBZHH, each over the whole of model space in a transaction
+        // of its own.
 
         /// <summary>
         /// Every entity takes its colour from its layer.
         /// </summary>
         private static void amf()
         {
-            Database db = AcadApp.DocumentManager.MdiActiveDocument.Database;
-            using (Transaction tr = db.TransactionManager.StartTransaction())
-            {
-                foreach (Entity item in ModelSpaceReader.bck(db, OpenMode.ForRead, false))
-                {
-                    item.UpgradeOpen();
-                    item.Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
-                    item.DowngradeOpen();
-                }
-                tr.Commit();
-            }
+            ChangeModelSpace(item => item.Color = Color.FromColorIndex(ColorMethod.ByLayer, 256));
         }
 
         /// <summary>
@@ -33,17 +24,7 @@ namespace CadTools
         /// </summary>
         private static void amg()
         {
-            Database db = AcadApp.DocumentManager.MdiActiveDocument.Database;
-            using (Transaction tr = db.TransactionManager.StartTransaction())
-            {
-                foreach (Entity item in ModelSpaceReader.bck(db, OpenMode.ForRead, false))
-                {
-                    item.UpgradeOpen();
-                    item.Linetype = "ByLayer";
-                    item.DowngradeOpen();
-                }
-                tr.Commit();
-            }
+            ChangeModelSpace(item => item.Linetype = "ByLayer");
         }
 
         /// <summary>
@@ -51,12 +32,19 @@ namespace CadTools
         /// </summary>
         private static void amh()
         {
+            ChangeModelSpace(item => EntityScaler.bgb(item.ObjectId, (double)1));
+        }
+
+        private static void ChangeModelSpace(Action<Entity> change)
+        {
             Database db = AcadApp.DocumentManager.MdiActiveDocument.Database;
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 foreach (Entity item in ModelSpaceReader.bck(db, OpenMode.ForRead, false))
                 {
-                    EntityScaler.bgb(item.ObjectId, (double)1);
+                    item.UpgradeOpen();
+                    change(item);
+                    item.DowngradeOpen();
                 }
                 tr.Commit();
             }
