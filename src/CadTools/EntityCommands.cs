@@ -48,7 +48,7 @@ namespace CadTools
                     DBText textForm = new DBText();
                     using (Transaction tr = db.TransactionManager.StartTransaction())
                     {
-                        textForm = tr.GetObject(per.ObjectId, OpenMode.ForRead) as DBText;
+                        textForm.TextString = (tr.GetObject(per.ObjectId, OpenMode.ForRead) as DBText).TextString;
                         tr.Commit();
                     }
 
@@ -277,7 +277,7 @@ namespace CadTools
                             SelectionSet ss = psr.Value;
                             foreach (ObjectId objId in ss.GetObjectIds())
                             {
-                                Entity entity = tr.GetObject(objId, OpenMode.ForWrite) as Entity;
+                                Entity entity = tr.GetObject(objId, OpenMode.ForRead) as Entity;
                                 // A layer on the entity's layer that is locked is unlocked first,
                                 // because AutoCAD refuses writes to an entity on a locked layer.
                                 // The layer is never locked again afterwards.
@@ -293,6 +293,7 @@ namespace CadTools
                                         ltr.IsLocked = false;
                                     }
                                 }
+                                entity.UpgradeOpen();
                                 entity.Visible = false;
                             }
                             tr.Commit();
@@ -331,10 +332,10 @@ namespace CadTools
                             SelectionSet ss = psr.Value;
                             foreach (ObjectId objId in ss.GetObjectIds())
                             {
-                                Entity entity = tr.GetObject(objId, OpenMode.ForWrite) as Entity;
+                                Entity entity = tr.GetObject(objId, OpenMode.ForWrite, false, true) as Entity;
                                 // Visible is only written when the entity is hidden, so visible
                                 // entities are left unmodified even though each one is opened for
-                                // write.
+                                // write, forced open on a locked layer.
                                 if (!entity.Visible)
                                     entity.Visible = true;
                             }

@@ -6,7 +6,8 @@ namespace a
     internal static class ModelSpaceReader
     {
         /// <summary>
-        /// The model-space entities of type T, opened through the caller's top transaction.
+        /// The model-space entities of type T, opened through the caller's top transaction, forced
+        /// open on locked layers so that the callers can upgrade them to write.
         /// </summary>
         internal static List<T> bck<T>(Database db, OpenMode mode, bool openErased) where T : Entity
         {
@@ -16,7 +17,7 @@ namespace a
             List<T> list = new List<T>();
             foreach (ObjectId id in modelSpace)
             {
-                T item = tr.GetObject(id, mode, openErased) as T;
+                T item = tr.GetObject(id, mode, openErased, true) as T;
                 if (item != null)
                     list.Add(item);
             }

@@ -22,12 +22,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal long Handle { get; }
         public bool IsNull => Handle == 0;
 
-        /// <summary>Opens the object (works with or without a transaction).</summary>
-        public DBObject GetObject(OpenMode mode)
+        /// <summary>Opens the object (works with or without a transaction); the top transaction closes it when it ends.</summary>
+        public DBObject GetObject(OpenMode mode) => GetObject(mode, false, false);
+
+        /// <summary>As AutoCAD, refuses an entity on a locked layer for write unless the open is forced.</summary>
+        public DBObject GetObject(OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
             if (IsNull) throw new InvalidOperationException("null ObjectId");
             DBObject obj = Database.Get(this);
-            obj.IsWriteEnabled = mode == OpenMode.ForWrite;
+            obj.Open(mode == OpenMode.ForWrite, forceOpenOnLockedLayer);
+            Database.TransactionManager.TopTransaction?.Opened.Add(obj);
             return obj;
         }
 
@@ -106,22 +110,31 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void End(Transaction tr) => open.Remove(tr);
     }
 
-    /// <summary>Opens objects. Changes are kept whether or not it commits (no rollback).</summary>
+    /// <summary>Opens objects and closes them when it ends. Changes are kept whether or not it commits (no rollback).</summary>
     public class Transaction : IDisposable
     {
         private readonly TransactionManager manager;
+        internal readonly List<DBObject> Opened = new List<DBObject>();
 
         internal Transaction(TransactionManager manager) { this.manager = manager; }
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => id.GetObject(mode);
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer) => id.GetObject(mode, openErased, forceOpenOnLockedLayer);
 
         /// <summary>Nothing to do: AppendEntity and SymbolTable.Add already stored the object.</summary>
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
 
-        public void Commit() => manager.End(this);
-        public void Abort() => manager.End(this);
-        public void Dispose() => manager.End(this);
+        public void Commit() => End();
+        public void Abort() => End();
+        public void Dispose() => End();
+
+        private void End()
+        {
+            manager.End(this);
+            foreach (DBObject obj in Opened) obj.IsClosed = true;
+            Opened.Clear();
+        }
     }
 
     public abstract class DBObject
@@ -131,8 +144,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>Only a flag: set by opening for write and UpgradeOpen, nothing checks it.</summary>
         public bool IsWriteEnabled { get; internal set; } = true;
+        internal bool IsClosed;
+        private bool forced;
 
-        public void UpgradeOpen() => IsWriteEnabled = true;
+        internal void Open(bool write, bool forceOpenOnLockedLayer)
+        {
+            IsClosed = false;
+            forced = forceOpenOnLockedLayer;
+            IsWriteEnabled = false;
+            if (write) UpgradeOpen();
+        }
+
+        /// <summary>Refused for an entity on a locked layer, unless the object was opened forced.</summary>
+        public void UpgradeOpen()
+        {
+            if (!forced && this is Entity e && !e.LayerId.IsNull && ((LayerTableRecord)Database.Get(e.LayerId)).IsLocked)
+                throw new InvalidOperationException("eOnLockedLayer");
+            IsWriteEnabled = true;
+        }
         public void DowngradeOpen() => IsWriteEnabled = false;
     }
 
@@ -160,7 +189,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class DBText : Entity
     {
-        public string TextString { get; set; } = "";
+        private string textString = "";
+
+        /// <summary>Refused once the transaction the text was got through has ended (it is closed).</summary>
+        public string TextString { get => IsClosed ? throw new InvalidOperationException("eNotOpenForRead") : textString; set => textString = value; }
         public double Height { get; set; } = 0.2;
         public double WidthFactor { get; set; } = 1.0;
         public double Rotation { get; set; }

@@ -39,16 +39,33 @@ namespace CadTools.Tests
         public void EISHWZ_every_text_takes_the_picked_string()
         {
             var d = new TestDrawing();
-            var t1 = d.Add(new DBText { TextString = "one" });
+            d.Layer("Locked", locked: true);
+            d.Add(new DBText { TextString = "one" });
             var t2 = d.Add(new DBText { TextString = "two" });
-            var t3 = d.Add(new DBText { TextString = "three" });
+            d.Add(new DBText { Layer = "Locked", TextString = "three" });
             d.Ed.PickAnswers.Enqueue(t2.ObjectId);
             BehindLicenceCheck();
 
             EntityCommands.CopyTextToSelected();
 
-            Assert.All(new[] { t1, t2, t3 }, t => Assert.Equal("two", t.TextString));
+            Assert.All(d.Entities, t => Assert.Equal("two", ((DBText)t).TextString));
             Assert.Equal(new[] { AppHelper.bmr(2500) }, d.Ed.Prompts);
+        }
+
+        [Fact]
+        public void EISHWZ_text_picked_outside_model_space_is_still_read_after_its_transaction()
+        {
+            var d = new TestDrawing();
+            d.Add(new DBText { TextString = "one" });
+            var paperSpace = new BlockTableRecord { Name = "*Paper_Space" };
+            ((BlockTable)d.Db.BlockTableId.GetObject(OpenMode.ForWrite)).Add(paperSpace);
+            var source = new DBText { TextString = "layout" };
+            d.Ed.PickAnswers.Enqueue(paperSpace.AppendEntity(source));
+            BehindLicenceCheck();
+
+            EntityCommands.CopyTextToSelected();
+
+            Assert.Equal("layout", ((DBText)d.Entities.Single()).TextString);
         }
 
         [Fact]
@@ -56,14 +73,16 @@ namespace CadTools.Tests
         {
             var d = new TestDrawing();
             d.Layer("Src");
+            d.Layer("Locked", locked: true);
             var src = d.Add(new DBText { Layer = "Src", Color = Green, Height = 2.5, WidthFactor = 0.8, Rotation = 0.5, TextString = "s" });
             var text = d.Add(new DBText { TextString = "t" });
-            var line = d.Add(new Line { Linetype = "DASHED" });
+            var line = d.Add(new Line { Layer = "Locked", Linetype = "DASHED" });
             d.Ed.PickAnswers.Enqueue(src.ObjectId);
             BehindLicenceCheck();
 
             EntityCommands.MatchEntityProperties();
 
+            text = (DBText)text.ObjectId.GetObject(OpenMode.ForRead);
             Assert.Equal(("Src", Green, 2.5, 0.8, 0.5, "t"), (text.Layer, text.Color, text.Height, text.WidthFactor, text.Rotation, text.TextString));
             Assert.Equal(("Src", Green, "DASHED"), (line.Layer, line.Color, line.Linetype));
         }
@@ -94,7 +113,8 @@ namespace CadTools.Tests
         public void EISHTQX_makes_every_hidden_entity_visible()
         {
             var d = new TestDrawing();
-            d.Add(new Line { Visible = false });
+            d.Layer("Locked", locked: true);
+            d.Add(new Line { Layer = "Locked", Visible = false });
             d.Add(new DBText());
             d.Add(new Circle { Visible = false });
             BehindLicenceCheck();
@@ -108,7 +128,8 @@ namespace CadTools.Tests
         public void EIXXBL_sets_linetype_scale_1_selects_all_and_reports()
         {
             var d = new TestDrawing();
-            d.Add(new Line { LinetypeScale = 2 });
+            d.Layer("Locked", locked: true);
+            d.Add(new Line { Layer = "Locked", LinetypeScale = 2 });
             d.Add(new Circle { LinetypeScale = 0.5 });
             d.Add(new DBText());
             BehindLicenceCheck();
@@ -124,7 +145,8 @@ namespace CadTools.Tests
         public void EIBZHH_standardises_everything_then_gives_two_host_commands_and_reports()
         {
             var d = new TestDrawing();
-            d.Add(new Line { Color = Red, Linetype = "DASHED", LinetypeScale = 2 });
+            d.Layer("Locked", locked: true);
+            d.Add(new Line { Layer = "Locked", Color = Red, Linetype = "DASHED", LinetypeScale = 2 });
             d.Add(new Hatch { Color = Green, Linetype = "HIDDEN", LinetypeScale = 0.5 });
             BehindLicenceCheck();
 
