@@ -14,7 +14,7 @@ namespace CadTools
         /// <summary>
         /// Every entity takes its colour from its layer.
         /// </summary>
-        private static void amf()
+        private static void SetColorByLayer()
         {
             ChangeModelSpace(item => item.Color = Color.FromColorIndex(ColorMethod.ByLayer, 256));
         }
@@ -22,7 +22,7 @@ namespace CadTools
         /// <summary>
         /// Every entity takes its linetype from its layer.
         /// </summary>
-        private static void amg()
+        private static void SetLinetypeByLayer()
         {
             ChangeModelSpace(item => item.Linetype = "ByLayer");
         }
@@ -30,9 +30,9 @@ namespace CadTools
         /// <summary>
         /// Every entity gets linetype scale 1.
         /// </summary>
-        private static void amh()
+        private static void SetLinetypeScaleToOne()
         {
-            ChangeModelSpace(item => EntityScaler.bgb(item.ObjectId, (double)1));
+            ChangeModelSpace(item => EntityScaler.SetLinetypeScale(item.ObjectId, (double)1));
         }
 
         private static void ChangeModelSpace(Action<Entity> change)
@@ -40,7 +40,7 @@ namespace CadTools
             Database db = AcadApp.DocumentManager.MdiActiveDocument.Database;
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                foreach (Entity item in ModelSpaceReader.bck(db, OpenMode.ForRead, false))
+                foreach (Entity item in ModelSpaceReader.GetEntities(db, OpenMode.ForRead, false))
                 {
                     item.UpgradeOpen();
                     change(item);

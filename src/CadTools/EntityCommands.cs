@@ -57,7 +57,7 @@ namespace CadTools
                         // Every DBText in model space, including the source text itself, receives
                         // the picked text's string. An empty drawing gives an empty list and
                         // nothing is changed.
-                        List<DBText> list = ModelSpaceReader.bck<DBText>(db, OpenMode.ForRead, false);
+                        List<DBText> list = ModelSpaceReader.GetEntities<DBText>(db, OpenMode.ForRead, false);
                         foreach (DBText item in list)
                         {
                             item.UpgradeOpen();
@@ -115,7 +115,7 @@ namespace CadTools
                             // Entities come back opened for read. Each write is bracketed by
                             // UpgradeOpen and DowngradeOpen, so the object returns to read mode
                             // before the loop moves on.
-                            List<Entity> list = ModelSpaceReader.bck(db, OpenMode.ForRead, false);
+                            List<Entity> list = ModelSpaceReader.GetEntities(db, OpenMode.ForRead, false);
                             foreach (Entity item in list)
                             {
                                 if (item.GetType() == typeof(DBText))
@@ -145,7 +145,7 @@ namespace CadTools
                         {
                             // A Polyline2d source has no type-specific properties copied. Every
                             // model-space entity, of any type, takes its layer and colour.
-                            List<Entity> list = ModelSpaceReader.bck(db, OpenMode.ForRead, false);
+                            List<Entity> list = ModelSpaceReader.GetEntities(db, OpenMode.ForRead, false);
                             foreach (Entity item in list)
                             {
                                 item.UpgradeOpen();
@@ -158,7 +158,7 @@ namespace CadTools
                         {
                             Polyline polylineForm = entity as Polyline;
 
-                            List<Entity> list = ModelSpaceReader.bck(db, OpenMode.ForRead, false);
+                            List<Entity> list = ModelSpaceReader.GetEntities(db, OpenMode.ForRead, false);
                             foreach (Entity item in list)
                             {
                                 if (item.GetType() == typeof(Polyline))
@@ -185,7 +185,7 @@ namespace CadTools
                         {
                             Dimension dimForm = entity as Dimension;
 
-                            List<Entity> list = ModelSpaceReader.bck(db, OpenMode.ForRead, false);
+                            List<Entity> list = ModelSpaceReader.GetEntities(db, OpenMode.ForRead, false);
                             foreach (Entity item in list)
                             {
                                 if (item is Dimension)
@@ -214,7 +214,7 @@ namespace CadTools
                         {
                             Hatch hatchForm = entity as Hatch;
 
-                            List<Entity> list = ModelSpaceReader.bck(db, OpenMode.ForRead, false);
+                            List<Entity> list = ModelSpaceReader.GetEntities(db, OpenMode.ForRead, false);
                             foreach (Entity item in list)
                             {
                                 if (item.GetType() == typeof(Hatch))
@@ -378,7 +378,7 @@ namespace CadTools
                         foreach (ObjectId objId in ss.GetObjectIds())
                         {
                             // A factor of 1 is passed for every object in the selection.
-                            EntityScaler.bgb(objId, (double)1);
+                            EntityScaler.SetLinetypeScale(objId, (double)1);
                         }
                         tr.Commit();
                     }
@@ -403,9 +403,9 @@ namespace CadTools
                 else
                 {
                     // These three steps run in this order and before the commands below.
-                    amf();
-                    amg();
-                    amh();
+                    SetColorByLayer();
+                    SetLinetypeByLayer();
+                    SetLinetypeScaleToOne();
 
                     // The second argument is passed to the command as its input after the command
                     // string.

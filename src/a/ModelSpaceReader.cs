@@ -9,7 +9,7 @@ namespace a
         /// The model-space entities of type T, opened through the caller's top transaction, forced
         /// open on locked layers so that the callers can upgrade them to write.
         /// </summary>
-        internal static List<T> bck<T>(Database db, OpenMode mode, bool openErased) where T : Entity
+        internal static List<T> GetEntities<T>(Database db, OpenMode mode, bool openErased) where T : Entity
         {
             Transaction tr = db.TransactionManager.TopTransaction;
             BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead, openErased);
@@ -24,9 +24,9 @@ namespace a
             return list;
         }
 
-        internal static List<Entity> bck(Database db, OpenMode mode, bool openErased)
+        internal static List<Entity> GetEntities(Database db, OpenMode mode, bool openErased)
         {
-            return bck<Entity>(db, mode, openErased);
+            return GetEntities<Entity>(db, mode, openErased);
         }
     }
 }
