@@ -32,7 +32,7 @@ namespace CadTools
         /// </summary>
         private static void SetLinetypeScaleToOne()
         {
-            ChangeModelSpace(item => EntityScaler.SetLinetypeScale(item.ObjectId, (double)1));
+            ChangeModelSpace(item => EntityScaler.SetLinetypeScale(item.ObjectId, 1));
         }
 
         private static void ChangeModelSpace(Action<Entity> change)

@@ -378,7 +378,7 @@ namespace CadTools
                         foreach (ObjectId objId in ss.GetObjectIds())
                         {
                             // A factor of 1 is passed for every object in the selection.
-                            EntityScaler.SetLinetypeScale(objId, (double)1);
+                            EntityScaler.SetLinetypeScale(objId, 1);
                         }
                         tr.Commit();
                     }
