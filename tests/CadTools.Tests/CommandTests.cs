@@ -33,7 +33,7 @@ namespace CadTools.Tests
             ErrorInfo.ep = 0;
         }
 
-        // ---- one test per command job ----
+        // ---- one test per command ----
 
         [Fact]
         public void EISHWZ_every_text_takes_the_picked_string()

@@ -20,8 +20,8 @@ public class LicensedComponent
 }
 
 /// <summary>
-/// The licence check's own jobs (PLAN.md 8-14). No vendor-signed licence can exist here, so the
-/// jobs behind it start by building their classes directly. Hidden strings are tokens (bmr(n)):
+/// The licence check and the parts it rests on. No vendor-signed licence can exist here, so the
+/// parts behind it start by building their classes directly. Hidden strings are tokens (bmr(n)):
 /// where one decides the outcome, the comment says so and the test asserts what the code does
 /// with the token.
 /// </summary>
@@ -39,7 +39,7 @@ public class LicenceTests : IDisposable
 
     public void Dispose() => Nested.CleanStore();
 
-    // ---- job 8: GetLicense through LicenseManager
+    // ---- GetLicense through LicenseManager
 
     [Fact]
     public void GetLicense_RefusesWithoutALicenceFileSignedByTheVendor()
@@ -63,7 +63,7 @@ public class LicenceTests : IDisposable
         }
     }
 
-    // ---- job 9: machine code
+    // ---- machine code
 
     [Fact]
     public void MachineCode_IsBuiltFromTheCodesOwnFallbacksWithoutWmi()
@@ -116,7 +116,7 @@ public class LicenceTests : IDisposable
         }
     }
 
-    // ---- job 10: licence state store
+    // ---- licence state store
 
     [Fact]
     public void StoreLicense_WritesTheEncryptedStateUnderTheMachineCode()
@@ -154,7 +154,7 @@ public class LicenceTests : IDisposable
         Assert.False(read.DecryptPayload(Named("|x|" + MessagePlaceholders.IssueDateKey + "|2024|"), KeyMaterial, KeyBuffer));
     }
 
-    // ---- job 11: licence verification
+    // ---- licence verification
 
     [Fact]
     public void LicenseKeyLoader_RefusesWithoutTheVendorsKey()
@@ -207,7 +207,7 @@ public class LicenceTests : IDisposable
         }
     }
 
-    // ---- job 12: online activation
+    // ---- online activation
 
     [Fact]
     public void CheckActivation_Refused_EndsTheSessionOnceItsIntervalHasPassed()
@@ -233,7 +233,7 @@ public class LicenceTests : IDisposable
         }
     }
 
-    // ---- job 13: floating-licence renewal
+    // ---- floating-licence renewal
 
     [Fact]
     public void SendRequest_Refused_TerminatesThisInstanceOnceItsIntervalHasPassed()
@@ -256,7 +256,7 @@ public class LicenceTests : IDisposable
         }
     }
 
-    // ---- job 14: enforcement
+    // ---- enforcement
 
     [Fact]
     public void Enforcement_LimitReachedRaisesTheExpiryEvent_OrTheSupportEvent()
